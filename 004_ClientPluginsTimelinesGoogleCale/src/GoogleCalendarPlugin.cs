@@ -1,0 +1,77 @@
+using System.Diagnostics.CodeAnalysis;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.ActivityFetchers;
+using Finkit.ManicTime.Plugins.ActivityFetchers.DayLoader;
+using Finkit.ManicTime.Plugins.TimelineBrowserViews;
+using Finkit.ManicTime.Plugins.TimelineBrowserViews.AggregateView;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Plugins;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+[Plugin]
+public class GoogleCalendarPlugin
+{
+    /// <summary>
+    /// Source and timeline type share one identifier string, so changing one without the other
+    /// splits the names the views and factory match on.
+    /// </summary>
+    public const string SourceTypeName = "ManicTime/GoogleCalendar";
+    public const string TimelineTypeName = "ManicTime/GoogleCalendar";
+    
+    /// <summary>
+    /// This is a translation key, not display text; both type names are looked up through the
+    /// translator.
+    /// </summary>
+    private const string TimelineName = "ManicTime.Plugin.GoogleCalendar.Name";
+
+    public GoogleCalendarPlugin(ITranslator translator)
+    {
+        var sourceType = new SourceType(
+            SourceTypeName, 
+            translator.GetTranslation(TimelineName), 
+            isLocal: false, 
+            [], 
+            hasMultipleEnabledTimelines: true, 
+            supportsMultipleTimelines: false, 
+            supportsMultipleTimelineDisplayNames: true
+        );
+        
+        var timelineType = new TimelineType(
+            TimelineTypeName, 
+            translator.GetTranslation(TimelineName),
+            SourceTypeName,
+            SourceDataItems: [],
+            SourceSettings: [],
+            HasSettings: false,
+            (timeline) => timeline.TimelineType.GetDefaultDisplayName(),
+            SupportsReadOnly: true,
+            IsPublic: true
+        );
+        
+        // Views bind to their loader or fetcher by that class's Name and to the timeline type by
+        // TimelineTypeName.
+        var dayView = new ActivityDayView(
+            GoogleCalendarDayViewLoader.Name, 
+            TimelineTypeName
+        );
+        
+        var aggregatedView = new AggregatedView(
+            GoogleCalendarActivityFetcher.Name,
+            TimelineTypeName,
+            activityCreator: () => new SingleGroupActivity()
+        );
+        
+        var views = new IPluginView[] { dayView, aggregatedView };
+        
+        // The sourceId literal repeats SourceTypeName's value and has to stay equal to it.
+        var timelineFactory = () => new GoogleCalendarTimeline(
+            timelineType,
+            sourceId: "ManicTime/GoogleCalendar",
+            displayName: "ManicTime/GoogleCalendar",
+            displayNameGetter: timeline => timeline.TimelineType.GetDefaultDisplayName()
+        );
+    }
+}

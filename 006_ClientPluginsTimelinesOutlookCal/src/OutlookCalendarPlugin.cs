@@ -1,0 +1,59 @@
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Plugins;
+using Microsoft.Extensions.DependencyInjection;
+using System;
+using System.Collections.Generic;
+using System.Collections.Concurrent;
+
+namespace ClientPlugins.Timelines.OutlookCalendar
+{
+    [Plugin]
+    public partial class OutlookCalendarPlugin
+    {
+        private const string NameLocalizationKey = "ManicTime.Plugin.OutlookCalendar.Name";
+        /// <summary>
+        /// The source and timeline type names are the same string; both are stored with timelines,
+        /// so changing either breaks matching of existing ones.
+        /// </summary>
+        public const string SourceTypeName = "ManicTime/OutlookCalendar";
+        public const string TimelineTypeName = "ManicTime/OutlookCalendar";
+    }
+
+    public class OutlookCalendarTimeline : Timeline
+    {
+        public List<OutlookCalendar> OutlookCalendars
+        {
+            get
+            {
+                // A missing or null stored list is replaced by an empty one and written back, so
+                // callers can add to the returned list and have it persist in Properties.
+                var outlookCalendars = GetPropertyValueOrDefault<List<OutlookCalendar>>("OutlookCalendars");
+                if (outlookCalendars == null)
+                {
+                    outlookCalendars = OutlookCalendars = new List<OutlookCalendar>();
+                }
+                return outlookCalendars;
+            }
+            set
+            {
+                Properties["OutlookCalendars"] = value;
+            }
+        }
+
+        public bool UseCategories
+        {
+            // A missing value is stored as false on first read, so the property bag always holds
+            // an explicit flag afterwards.
+            get => GetPropertyValueOrDefault<bool?>("UseCategories") ?? (UseCategories = false) == true;
+            set
+            {
+                Properties["UseCategories"] = value;
+            }
+        }
+
+        public OutlookCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName) : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
+        {
+        }
+    }
+}
