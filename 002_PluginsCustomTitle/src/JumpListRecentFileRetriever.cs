@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Text;
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Logging;
 
 #nullable enable
 
@@ -56,6 +57,34 @@ public class JumpListRecentFileRetriever
         // Code page encodings are registered once, when first enabled, before any jump list is
         // parsed.
         this.EnsureEncodingProvider();
+    }
+
+    /// <summary>
+    /// Looks up the full path of a recent file whose name is fileName, trying first the destination
+    /// last found for the process. canCache is false only when the jump lists could not be read.
+    /// </summary>
+    public (string? path, bool canCache) GetRecentFilePathDocument(string fileName, int processId)
+    {
+        lock (_lock)
+        {
+            try
+            {
+                var cachedDestination = this.GetCachedDestination(processId);
+                var recentFile = cachedDestination != null
+                    ? this.FindRecentFile(cachedDestination, fileName)
+                    : this.FindRecentFile(fileName);
+                if (recentFile.IsNull())
+                    return (null, true);
+                // Path holds the AppId, which is the destination's file name.
+                _hashCache.Add(processId, recentFile.Path!);
+                return (recentFile.OriginalPath, true);
+            }
+            catch (Exception ex)
+            {
+                ApplicationLog.WriteError(ex);
+                return (null, false);
+            }
+        }
     }
 
     private (string? Path, string? OriginalPath, DateTimeOffset? LastModified) FindRecentFile(

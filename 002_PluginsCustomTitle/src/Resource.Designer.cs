@@ -36,6 +36,14 @@ namespace Plugins.CustomTitle
             }
         }
 
+        internal static string DEFAULT_LOCAL_RULES_FILE_NAME
+        {
+            get
+            {
+                return Manager.GetString(StringTable.fv(13810), _resourceCulture);
+            }
+        }
+
         internal static string LocalizedText
         {
             get

@@ -20,6 +20,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar;
 /// </summary>
 public class GoogleCalendarActivityFetcher : IActivityFetcher
 {
+    public const string Name = "GoogleCalendarActivityFetcher";
+
     private readonly ITimelineEntityFactory _timelineEntityFactory;
     private readonly GoogleCalendarImporter _googleCalendarImporter;
     private readonly GlobalAppSettings _globalAppSettings;

@@ -1,13 +1,13 @@
 using System.Diagnostics.CodeAnalysis;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.ActivityFetchers;
 using Finkit.ManicTime.Plugins.ActivityFetchers.DayLoader;
 using Finkit.ManicTime.Plugins.TimelineBrowserViews;
 using Finkit.ManicTime.Plugins.TimelineBrowserViews.AggregateView;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
 using Microsoft.Extensions.DependencyInjection;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 
@@ -27,7 +27,13 @@ public class GoogleCalendarPlugin
     /// </summary>
     private const string TimelineName = "ManicTime.Plugin.GoogleCalendar.Name";
 
-    public GoogleCalendarPlugin(ITranslator translator)
+    public GoogleCalendarPlugin(
+        ITranslator translator,
+        ITimelineTypeRegistry timelineTypeRegistry,
+        ISourceTypeRegistry sourceTypeRegistry,
+        GoogleCalendarDayViewLoader loader,
+        Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
+        GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
     {
         var sourceType = new SourceType(
             SourceTypeName, 
@@ -66,12 +72,24 @@ public class GoogleCalendarPlugin
         
         var views = new IPluginView[] { dayView, aggregatedView };
         
-        // The sourceId literal repeats SourceTypeName's value and has to stay equal to it.
+        // The typeName literal repeats SourceTypeName's value and has to stay equal to it.
         var timelineFactory = () => new GoogleCalendarTimeline(
             timelineType,
-            sourceId: "ManicTime/GoogleCalendar",
-            displayName: "ManicTime/GoogleCalendar",
-            displayNameGetter: timeline => timeline.TimelineType.GetDefaultDisplayName()
+            typeName: "ManicTime/GoogleCalendar",
+            genericTypeName: "ManicTime/GoogleCalendar",
+            getDefaultDisplayName: timeline => timeline.TimelineType.GetDefaultDisplayName()
         );
+
+        timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, timelineFactory);
+        timelineTypeRegistry.RegisterTimeline(timelineType);
+        foreach (var view in views)
+        {
+            timelineTypeRegistry.RegisterView(view);
+        }
+
+        sourceTypeRegistry.RegisterSourceType(sourceType);
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddGoogleCalendarTimelineViewModel);
+        sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, googleCalendarActivityFetcher);
+        sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
     }
 }

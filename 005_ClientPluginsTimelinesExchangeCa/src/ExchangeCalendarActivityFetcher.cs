@@ -43,7 +43,8 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
     // this timeline. Ordering by EndTime happens after the service returns, so callers receive
     // events sorted by when they finish.
     var activities = _office365CalenderService.GetActivities(_credentials, timeline, () => _timelineEntityFactory.Create<Group>(timeline),
-      () => _timelineEntityFactory.Create<Activity>(timeline), startDate, endDate, _globalAppSettings.LocalAppSettings.SelectedTargetExcludeFilter).OrderBy(a => a.EndTime);
+      () => _timelineEntityFactory.Create<Activity>(timeline), startDate, endDate, _globalAppSettings.LocalAppSettings.SelectedTargetExcludeFilter,
+      _iIpe.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift()).OrderBy(a => a.EndTime);
     // Iterator method: nothing is fetched until the caller starts enumerating, and each
     // enumeration calls the service again.
     foreach (var activity in activities)

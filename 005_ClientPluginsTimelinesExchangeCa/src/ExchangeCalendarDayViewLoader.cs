@@ -40,20 +40,20 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
     // Runs on a worker thread, so onLoadComplete is called off the caller's thread.
     ThreadHelper.QueueUserWorkItem(() =>
     {
-      // Only the first timeline sets the day-start shift and the query; an empty dictionary makes
-      // First() throw inside the work item, and onLoadComplete is then never called.
-      var startDate = DayStartShift.Create(timelinesWithTimestamps.First().Key, fromLocalTime);
-      var endDate = DayStartShift.Create(timelinesWithTimestamps.First().Key, toLocalTime);
+      // Every requested timeline receives its own activities, read for its own days, and an empty
+      // folder list.
+      var dict = timelinesWithTimestamps.Keys.ToDictionary(t => t, timeline =>
+      {
+        var startDate = DayStartShift.Create(timeline, fromLocalTime);
+        var endDate = DayStartShift.Create(timeline, toLocalTime);
 
-      var timeline = timelinesWithTimestamps.First().Key;
-      var activities = _office365CalenderService.GetActivities(_credentials,
-        timeline, () => _timelineEntityFactory.Create<Group>(timeline),
-        () => _timelineEntityFactory.Create<Activity>(timeline),
-        startDate,endDate, _globalAppSettings.LocalAppSettings.SelectedTargetExcludeFilter).OrderBy(a => a.EndTime).ToArray();
-      
-      // Every requested timeline receives the same activities and an empty folder list.
-      var dict = timelinesWithTimestamps.Keys.ToDictionary(t => t,
-        _ => new DayViewLoadResult(activities, new Folder[0], null));
+        var activities = _office365CalenderService.GetActivities(_credentials,
+          timeline, () => _timelineEntityFactory.Create<Group>(timeline),
+          () => _timelineEntityFactory.Create<Activity>(timeline),
+          startDate,endDate, _globalAppSettings.LocalAppSettings.SelectedTargetExcludeFilter,
+          _iIpe.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift()).OrderBy(a => a.EndTime).ToArray();
+        return new DayViewLoadResult(activities, new Folder[0], null);
+      });
       // The exception argument is always null here.
       onLoadComplete(dict, null);
     });

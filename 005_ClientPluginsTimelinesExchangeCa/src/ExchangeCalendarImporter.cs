@@ -3,7 +3,6 @@ using Exchange365WS;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
-using Finkit.ManicTime.Plugins.Groups.Attributes;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.DayStartShifting;
@@ -14,7 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ManicTime.Office365Calendar.Models;
-using Finkit.Serialization;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar {
 
@@ -132,12 +130,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
 			var activities = new List<Activity>();
 			var oldGroup = getNewGroup();
 
-			// DisplayKey is copied before DisplayName is set, so it takes whatever name the new
-			// group had, not "Exchange calendar".
-			oldGroup.DisplayKey = oldGroup.DisplayName;
 			activities = new List<Activity>();
 
 			oldGroup.DisplayName = "Exchange calendar";
+			oldGroup.DisplayKey = oldGroup.DisplayName;
 			oldGroup.SourceId = "Exchange calendar";
 			oldGroup.Color = ColorHelper.RgbValuesToColor(100, 100, 100);
 

@@ -1,4 +1,3 @@
-using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
@@ -18,6 +17,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
 	[Plugin]
 	public class ExchangeCalendarPlugin {
 		private const string extLoaderName = "ManicTime.Plugin.ExchangeCalendar.Name";
+		public const string oldServer = "Server", oldEmail = "Email";
 
 		public ExchangeCalendarPlugin(
 			ITranslator translator,

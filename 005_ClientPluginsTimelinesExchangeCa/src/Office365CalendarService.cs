@@ -4,11 +4,14 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Client.Main.Logic;
-using Oblatix.ManicTime.Client.Timelines.Messaging;
-using Oblatix.ManicTime.Client.Timelines.Messaging.Messages.Record;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Logic;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Client.Timelines.Messaging.Messages.Record;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 
@@ -32,6 +35,41 @@ public class Office365CalendarService
 		this.authentication = authentication;
 		this.timelinesMessageClient = timelinesMessageClient;
 		this.dataAccessApi = dataAccessApi;
+	}
+
+	/// <summary>
+	/// The timeline's activities from the first to the last day (day numbers), each day imported
+	/// from its start to its end under the day-start shift. A timeline holding an access token
+	/// makes its stored credentials the global ones first.
+	/// </summary>
+	public Activity[] GetActivities(
+		Office365Credentials credentials,
+		Timeline timeline,
+		Func<Group> getNewGroup,
+		Func<Activity> getNewActivity,
+		int firstDay,
+		int lastDay,
+		string? excludeFilter,
+		Func<string, string> decryptPassword,
+		TimeSpan dayStartShift
+	)
+	{
+		var calendarTimeline = (ExchangeCalendarTimeline) timeline;
+		if (calendarTimeline.AccessToken != null)
+		{
+			credentials.SetGlobalCredentialsFromTimelineOptions(calendarTimeline);
+		}
+
+		var activities = new List<Activity>();
+		for (var day = firstDay; day <= lastDay; day++)
+		{
+			activities.AddRange(ExchangeCalendarImporter.GetEvents(calendarTimeline, getNewGroup, getNewActivity,
+				WindowsDayStartShiftHelper.AsStartDateTime(day, dayStartShift),
+				WindowsDayStartShiftHelper.AsEndDateTime(day, dayStartShift),
+				this, decryptPassword, dayStartShift));
+		}
+
+		return activities.ToArray();
 	}
 
 	public async IAsyncEnumerable<CalendarWithItems> GetSelectedCalendarsWithItems(

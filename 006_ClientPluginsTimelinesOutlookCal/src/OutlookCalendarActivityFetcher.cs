@@ -52,8 +52,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 Activity[] events = OutlookCalendarImporter.GetEvents(
                     outlookCalendarTimeline.OutlookCalendars,
                     outlookCalendarTimeline.UseCategories,
-                    getGroup: () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
-                    getActivity: () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
+                    getNewGroup: () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
+                    getNewActivity: () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
                     WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift),
                     WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift),
                     dayStartShift: dayStartShift);

@@ -48,8 +48,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                 OutlookCalendarImporter.GetEvents(
                                 outlookCalendarTimeline.OutlookCalendars,
                                 outlookCalendarTimeline.UseCategories,
-                                getGroup: () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
-                                getActivity: () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
+                                getNewGroup: () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
+                                getNewActivity: () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
                                 fromLocalTime,
                                 toLocalTime,
                                 _globalAppSettings.GetSnapshot().GetDayStartShift()),

@@ -320,7 +320,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
           if (insideDefaultCalendar)
             folders.Add(new OutlookCalendarFolder
             {
-              Name = string.IsNullOrEmpty(parentFolderPath)? folderName : parentFolderPath + @"" + folderName,
+              Name = string.IsNullOrEmpty(parentFolderPath)? folderName : parentFolderPath + @"\" + folderName,
               Id = folderId.ToString()
             });
 
@@ -330,7 +330,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
           // Descends into every folder at depth 0 and 1, but below that only into calendar
           // folders, which limits how deep the walk goes into large stores.
           if (insideDefaultCalendar || level <= 1)
-            GetFolders(folders, string.IsNullOrEmpty(parentFolderPath)? folderName : parentFolderPath + @"" + folderName, subFolders, level + 1);
+            GetFolders(folders, string.IsNullOrEmpty(parentFolderPath)? folderName : parentFolderPath + @"\" + folderName, subFolders, level + 1);
           Marshal.ReleaseComObject(subFolders);
         }
         catch (Exception e)

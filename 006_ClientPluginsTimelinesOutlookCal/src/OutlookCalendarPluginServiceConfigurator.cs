@@ -10,5 +10,6 @@ public class OutlookCalendarPluginServiceConfigurator : ManicTime.IServiceConfig
         // this type.
         services.AddSingleton<OutlookCalendarDayViewLoader>();
         services.AddSingleton<OutlookCalendarActivityFetcher>();
+        services.AddTransient<Wizard.AddOutlookCalendarSourceTimelineViewModel>();
     }
 }

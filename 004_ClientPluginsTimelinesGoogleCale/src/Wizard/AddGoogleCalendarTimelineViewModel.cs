@@ -4,15 +4,15 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Shared.Helpers;
 
 using ClientPlugins.Timelines.GoogleCalendar.Properties;
-using Oblatix.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Plugins.Timelines;
 using Google.Apis.Auth.OAuth2;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
@@ -215,9 +215,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     return false;
                 }
 
-                newTimeline = (GoogleCalendarTimeline)timelineFactory.Create("GoogleCalendar", "127.0.0.1");
+                newTimeline = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, "127.0.0.1");
                 newTimeline.TimelineKey = timelineKey;
-                newTimeline.SourceTypeName = "GoogleCalendar";
+                newTimeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 newTimeline.SourceAddress = "";
             }
             else

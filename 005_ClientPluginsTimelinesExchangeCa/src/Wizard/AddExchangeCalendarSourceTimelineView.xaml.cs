@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Main.Views;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {

@@ -5,14 +5,14 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
@@ -202,8 +202,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 				ExchangeCalendarTimeline timeline;
 				if (State.EditedTimeline == null)
 				{
-					timeline = (ExchangeCalendarTimeline) _timelineFactory.Create("ExchangeCalendar", "ExchangeCalendar");
-					timeline.SourceTypeName = "ExchangeCalendar";
+					timeline = (ExchangeCalendarTimeline) _timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, "ExchangeCalendar");
+					timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
 				}
 				else
 				{

@@ -1,4 +1,3 @@
-using Finkit.ManicTime.Client.Main.Wizard.PropertyControls;
 using System.ComponentModel;
 using System.Security.Cryptography;
 
