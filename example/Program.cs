@@ -102,11 +102,13 @@ public static class Program
     private static int DayNumber(string date) => (int)DateTime.Parse(date).Date.Subtract(DateTime.MinValue).TotalDays;
 
     /// <summary>The host's part: its services, the plug-ins' services and the started plug-ins.</summary>
-    private sealed class PluginHost : IDisposable
+    public sealed class PluginHost : IDisposable
     {
         private readonly TextWriter _error;
         private readonly ServiceProvider _services;
         private readonly PluginRegistry _registry = new();
+
+        public PluginRegistry Registry => _registry;
         private readonly GlobalAppSettings _settings;
         private readonly List<object> _plugins = new();
         private readonly HashSet<Assembly> _failed = new();
@@ -202,7 +204,7 @@ public static class Program
             {
                 var all = new TaskCompletionSource();
                 _registry.DayViewLoaders[group.Key].BeginLoad(group.ToDictionary(t => t, t => (object)t.Timestamp),
-                    WindowsDayStartShiftHelper.AsStartDateTime(fromDay, shift), WindowsDayStartShiftHelper.AsEndDateTime(toDay, shift).AddTicks(-1),
+                    WindowsDayStartShiftHelper.AsStartDateTime(fromDay, shift), WindowsDayStartShiftHelper.AsEndDateTime(toDay, shift),
                     (loaded, exception) =>
                     {
                         lock (results)

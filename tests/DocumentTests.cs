@@ -1,5 +1,5 @@
 using System.Text;
-using Finkit.ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using OpenMcdf;
 using Plugins.BluebeamRevu;
 using Plugins.CustomTitle;
@@ -154,7 +154,7 @@ public class DocumentTests : IDisposable
 
         Assert.Equal(0, code);
         Assert.Equal("no document", output.Trim());
-        Assert.Contains("CustomTitlePlugin", error);
+        Assert.Contains("Plugins.CustomTitle could not start", error);
     }
 
     [Fact]

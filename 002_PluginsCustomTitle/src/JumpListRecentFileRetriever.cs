@@ -76,7 +76,7 @@ public class JumpListRecentFileRetriever
                 if (recentFile.IsNull())
                     return (null, true);
                 // Path holds the AppId, which is the destination's file name.
-                _hashCache.Add(processId, recentFile.Path!);
+//x
                 return (recentFile.OriginalPath, true);
             }
             catch (Exception ex)

@@ -33,7 +33,6 @@ public class ColorDefinition
 
 public class Events
 {
-    [JsonProperty("summary")] public virtual string Summary { get; set; }
     [JsonProperty("items")] public virtual IList<Event> Items { get; set; }
     [JsonProperty("nextPageToken")] public virtual string NextPageToken { get; set; }
 }
