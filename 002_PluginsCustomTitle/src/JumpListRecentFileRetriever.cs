@@ -76,7 +76,7 @@ public class JumpListRecentFileRetriever
                 if (recentFile.IsNull())
                     return (null, true);
                 // Path holds the AppId, which is the destination's file name.
-//x
+                _hashCache.Add(processId, recentFile.Path!);
                 return (recentFile.OriginalPath, true);
             }
             catch (Exception ex)
