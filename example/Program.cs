@@ -179,7 +179,7 @@ public static class Program
             timeline.SourceTypeName ??= timeline.TimelineType.TypeName;
             if (root.TryGetProperty("properties", out var properties))
                 foreach (var property in properties.EnumerateObject())
-                    timeline.Properties[property.Name] = property.Value.Clone();
+                    timeline.Properties[property.Name] = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString()! : property.Value.Clone();
             return timeline;
         }
 

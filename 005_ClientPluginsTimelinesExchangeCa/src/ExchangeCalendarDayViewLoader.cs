@@ -45,7 +45,8 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
       var dict = timelinesWithTimestamps.Keys.ToDictionary(t => t, timeline =>
       {
         var startDate = DayStartShift.Create(timeline, fromLocalTime);
-        var endDate = DayStartShift.Create(timeline, toLocalTime);
+        // toLocalTime is the range's exclusive end, so its last day is the one just before it.
+        var endDate = DayStartShift.Create(timeline, toLocalTime.AddTicks(-1));
 
         var activities = _office365CalenderService.GetActivities(_credentials,
           timeline, () => _timelineEntityFactory.Create<Group>(timeline),

@@ -146,6 +146,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
 						continue;
 					}
 				}
+				// Timed events of the widened window that lie outside the range are skipped, as on
+				// the hosted calendar path.
+				else if (calendarItem.Start.ToLocalTime() >= to || calendarItem.End.ToLocalTime() <= from) {
+					continue;
+				}
 
 				var activity = getNewActivity();
 
