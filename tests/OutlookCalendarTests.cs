@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using ClientPlugins.Timelines.OutlookCalendar;
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Plugins.Groups;
@@ -7,20 +8,40 @@ namespace Tests;
 
 public class OutlookCalendarTests
 {
+    /// <summary>
+    /// There is no COM here, so the Outlook timeline fails in its loader and is reported with its
+    /// error, while a Microsoft 365 timeline in the same day view loads that day alone.
+    /// </summary>
     [Fact]
-    public void ThePluginRegistersItsTimelineSourceWizardFetcherAndLoader()
+    public void DayViewReportsTheOutlookTimelinesErrorAndTheOthersStillLoad()
     {
-        using var host = new Example.Program.PluginHost(Path.Combine(Path.GetTempPath(), "outlook-host"), TextWriter.Null);
-        var registry = host.Registry;
+        using var server = new CalendarServer.Server(Path.Combine(SourceDir(), "Data", "exchange-calendar.json"), 5185);
+        Environment.SetEnvironmentVariable("MICROSOFT_GRAPH_API", server.MicrosoftGraphApi);
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, "outlook.json"), """
+            {"type": "ManicTime/OutlookCalendar", "displayName": "Outlook", "properties": {"OutlookCalendars": [{"Name": "Calendar", "Color": 8750469}]}}
+            """);
+        File.WriteAllText(Path.Combine(dir, "work.json"), """
+            {"type": "ManicTime/ExchangeCalendar", "displayName": "Work", "properties": {"AccessToken": "graph-token",
+             "ValidUntilUtc": "2999-01-01T00:00:00Z", "SerializedTokenCache": [], "SelectedCalendars": ["work"]}}
+            """);
+        var output = new StringWriter();
 
-        var timeline = registry.Create(OutlookCalendarPlugin.TimelineTypeName, "");
-        Assert.IsType<OutlookCalendarTimeline>(timeline);
-        Assert.Equal("ManicTime.Plugin.OutlookCalendar.Name", timeline.TimelineType.GetDefaultDisplayName());
-        Assert.Contains(OutlookCalendarPlugin.SourceTypeName, registry.SourceTypes.Keys);
-        Assert.IsType<OutlookCalendarActivityFetcher>(registry.ActivityFetchers[OutlookCalendarPlugin.SourceTypeName]);
-        Assert.IsType<OutlookCalendarDayViewLoader>(registry.DayViewLoaders[OutlookCalendarPlugin.SourceTypeName]);
-        Assert.IsType<AddOutlookCalendarSourceTimelineViewModel>(registry.AddTimelineViewModelFactories[OutlookCalendarPlugin.SourceTypeName]());
+        int code = Example.Program.Run(["timeline", Path.Combine(dir, "outlook.json"), Path.Combine(dir, "work.json"),
+            "--from", "2026-01-04", "--to", "2026-01-04", "--day-view", "--data", dir], output, TextWriter.Null);
+
+        Environment.SetEnvironmentVariable("MICROSOFT_GRAPH_API", null);
+        Assert.Equal(1, code);
+        Assert.StartsWith("Outlook: error: ", output.ToString());
+        Assert.EndsWith("""
+            Work
+              2026-01-04 23:00 - 2026-01-04 23:30 | Work | Early
+              2026-01-04 23:30 - 2026-01-05 00:00 | Work | Night call
+
+            """, output.ToString().ReplaceLineEndings("\n"));
     }
+
+    private static string SourceDir([CallerFilePath] string file = "") => Path.GetDirectoryName(file)!;
 
     [Fact]
     public void CategoryColoursMapToRgbAndOnlyTwentySixExist()
