@@ -81,7 +81,7 @@ public class DocumentTests : IDisposable
     }
 
     [Fact]
-    public void Revu_window_gives_the_newest_record_for_its_title()
+    public void RevuWindowGivesTheNewestRecordForItsTitle()
     {
         WriteRevuCache(21, ("/old", "Plan.pdf", 1), ("/new", "Plan.pdf", 2), ("/other", "Site.pdf", 3));
 
@@ -96,7 +96,7 @@ public class DocumentTests : IDisposable
     [InlineData("Revu", "/app/Revu.pdf")]
     [InlineData("Plan - Viewer", null)]
     [InlineData("Unknown - Revu", null)]
-    public void Revu_takes_the_document_name_from_the_title(string title, string? name)
+    public void RevuTakesTheDocumentNameFromTheTitle(string title, string? name)
     {
         WriteRevuCache(21, ("/new", "Plan.pdf", 2), ("/app", "Revu.pdf", 1));
 
@@ -106,7 +106,7 @@ public class DocumentTests : IDisposable
     }
 
     [Fact]
-    public void Revu_logs_a_missing_cache_once_and_gives_no_document()
+    public void RevuLogsAMissingCacheOnceAndGivesNoDocument()
     {
         var retriever = new BluebeamRevuRetriever();
         var application = new ApplicationInfo { ProcessName = "Revu", WindowTitle = "Plan - Revu", ProductMajorPart = 20 };
@@ -127,7 +127,7 @@ public class DocumentTests : IDisposable
     }
 
     [Fact]
-    public void Affinity_window_gives_the_help_text_of_its_selected_tab()
+    public void AffinityWindowGivesTheHelpTextOfItsSelectedTab()
     {
         string desktop = Path.Combine(_dir, "desktop.json");
         File.WriteAllText(desktop, """
@@ -148,7 +148,7 @@ public class DocumentTests : IDisposable
     }
 
     [Fact]
-    public void Custom_title_is_reported_as_not_started_and_the_others_go_on()
+    public void CustomTitleIsReportedAsNotStartedAndTheOthersGoOn()
     {
         var (code, output, error) = Run("document", "--process", "notepad", "--title", "Report.txt - Notepad");
 
@@ -158,7 +158,7 @@ public class DocumentTests : IDisposable
     }
 
     [Fact]
-    public void Jump_list_gives_the_full_path_and_searches_the_destination_last_found_for_the_process_first()
+    public void JumpListGivesTheFullPathAndSearchesTheDestinationLastFoundForTheProcessFirst()
     {
         WriteJumpList("1b4dd67f29cb1962", "/docs/Report.docx", "/docs/Notes.txt");
         var retriever = new JumpListRecentFileRetriever();
@@ -177,7 +177,7 @@ public class DocumentTests : IDisposable
     [InlineData("Report.docx~1.tmp.bak", false)]
     [InlineData("Report.docx.bak", false)]
     [InlineData("Old Report.docx", false)]
-    public void Jump_list_takes_only_a_direct_match_of_the_file_name(string entry, bool found)
+    public void JumpListTakesOnlyADirectMatchOfTheFileName(string entry, bool found)
     {
         WriteJumpList("1b4dd67f29cb1962", "/docs/" + entry);
 
@@ -187,7 +187,7 @@ public class DocumentTests : IDisposable
     }
 
     [Fact]
-    public void Recent_file_cache_stops_retrying_after_seven_misses_until_another_window()
+    public void RecentFileCacheStopsRetryingAfterSevenMissesUntilAnotherWindow()
     {
         var cache = new RecentFileCache();
         var window = new ApplicationInfo { ProcessName = "notepad", WindowTitle = "Report", WindowHandle = 1 };
@@ -202,7 +202,7 @@ public class DocumentTests : IDisposable
     }
 
     [Fact]
-    public void Watcher_reports_a_write_and_a_delete_of_its_file()
+    public void WatcherReportsAWriteAndADeleteOfItsFile()
     {
         string file = Path.Combine(_dir, "rules", "rules.txt");
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);

@@ -4,7 +4,6 @@ using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Plugins.Groups;
 using Xunit;
 
-namespace Tests;
 
 public class OutlookCalendarTests
 {
