@@ -231,7 +231,7 @@ namespace Finkit.ManicTime.Plugins.Timelines
     {
         public Dictionary<string, TimelineType> TimelineTypes { get; } = new();
         public Dictionary<string, Func<Timeline>> TimelineFactories { get; } = new();
-        public Dictionary<string, List<Func<object>>> EntityFactories { get; } = new();
+        public Dictionary<string, List<(Type Type, Func<object> Create)>> EntityFactories { get; } = new();
         public List<IPluginView> Views { get; } = new();
         public Dictionary<string, SourceType> SourceTypes { get; } = new();
         public Dictionary<string, Func<WizardModel<TimelineEditorWizardState>>> AddTimelineViewModelFactories { get; } = new();
@@ -250,7 +250,7 @@ namespace Finkit.ManicTime.Plugins.Timelines
         {
             if (!EntityFactories.TryGetValue(timelineTypeName, out var factories))
                 EntityFactories[timelineTypeName] = factories = new();
-            factories.Add(factory);
+            factories.Add((typeof(T), factory));
         }
 
         public Timeline Create(string timelineTypeName, string sourceAddress)
@@ -267,8 +267,8 @@ namespace Finkit.ManicTime.Plugins.Timelines
         {
             if (EntityFactories.TryGetValue(timeline.TimelineType.TypeName, out var factories))
                 foreach (var factory in factories)
-                    if (factory() is T entity)
-                        return entity;
+                    if (typeof(T).IsAssignableFrom(factory.Type))
+                        return (T)factory.Create();
             return Activator.CreateInstance<T>();
         }
     }

@@ -130,8 +130,6 @@ namespace Finkit.ManicTime.Client.Main.Views
 
         public abstract WizardModel<TState> GetNextPage();
 
-        public void Cancel() => OnCancel();
-
         protected virtual void OnCancel()
         {
         }
