@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using ClientPlugins.Timelines.ExchangeCalendar;
 using Xunit;
@@ -11,7 +10,7 @@ using Xunit;
 public class ExchangeCalendarTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
-    private readonly CalendarServer.Server _server = new(Path.Combine(SourceDir(), "Data", "exchange-calendar.json"), 5184);
+    private readonly CalendarServer.Server _server = new(TestData.File("exchange-calendar.json"), 5184);
 
     public ExchangeCalendarTests()
     {
@@ -26,8 +25,6 @@ public class ExchangeCalendarTests : IDisposable
         _server.Dispose();
         Directory.Delete(_dir, true);
     }
-
-    private static string SourceDir([CallerFilePath] string file = "") => Path.GetDirectoryName(file)!;
 
     private string SaveTimeline(string key, object properties)
     {

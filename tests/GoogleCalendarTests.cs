@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using ClientPlugins.Timelines.GoogleCalendar;
 using Xunit;
@@ -10,7 +9,7 @@ using Xunit;
 public class GoogleCalendarTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
-    private readonly CalendarServer.Server _server = new(Path.Combine(SourceDir(), "Data", "google-calendar.json"), 5183);
+    private readonly CalendarServer.Server _server = new(TestData.File("google-calendar.json"), 5183);
 
     public GoogleCalendarTests() => Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_API", _server.GoogleCalendarApi);
 
@@ -20,8 +19,6 @@ public class GoogleCalendarTests : IDisposable
         _server.Dispose();
         Directory.Delete(_dir, true);
     }
-
-    private static string SourceDir([CallerFilePath] string file = "") => Path.GetDirectoryName(file)!;
 
     /// <summary>
     /// Saves a timeline of the chosen calendars and stores a token for its key in the plug-in's

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using ClientPlugins.Timelines.OutlookCalendar;
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Plugins.Groups;
@@ -14,7 +13,7 @@ public class OutlookCalendarTests
     [Fact]
     public void DayViewReportsTheOutlookTimelinesErrorAndTheOthersStillLoad()
     {
-        using var server = new CalendarServer.Server(Path.Combine(SourceDir(), "Data", "exchange-calendar.json"), 5185);
+        using var server = new CalendarServer.Server(TestData.File("exchange-calendar.json"), 5185);
         Environment.SetEnvironmentVariable("MICROSOFT_GRAPH_API", server.MicrosoftGraphApi);
         var dir = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllText(Path.Combine(dir, "outlook.json"), """
@@ -39,8 +38,6 @@ public class OutlookCalendarTests
 
             """, output.ToString().ReplaceLineEndings("\n"));
     }
-
-    private static string SourceDir([CallerFilePath] string file = "") => Path.GetDirectoryName(file)!;
 
     [Fact]
     public void CategoryColoursMapToRgbAndOnlyTwentySixExist()

@@ -28,13 +28,7 @@ public partial class Server
         var parts = path.Split('/');
         if (path == "users/me/calendarList")
         {
-            var items = calendars.Select(c =>
-            {
-                var entry = c!.DeepClone().AsObject();
-                entry.Remove("events");
-                return (JsonNode)entry;
-            });
-            return (200, "application/json", new JsonObject { ["items"] = new JsonArray(items.ToArray()) }.ToJsonString());
+            return (200, "application/json", new JsonObject { ["items"] = WithoutEvents(calendars) }.ToJsonString());
         }
         if (path == "colors")
         {

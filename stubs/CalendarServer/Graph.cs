@@ -21,15 +21,7 @@ public partial class Server
         if (path == "me/mailboxSettings")
             return GraphJson(new JsonObject { ["timeZone"] = timeZone });
         if (path == "me/calendars")
-            return GraphJson(new JsonObject
-            {
-                ["value"] = new JsonArray(calendars.Select(c =>
-                {
-                    var calendar = c!.DeepClone().AsObject();
-                    calendar.Remove("events");
-                    return (JsonNode)calendar;
-                }).ToArray())
-            });
+            return GraphJson(new JsonObject { ["value"] = WithoutEvents(calendars) });
 
         var parts = path.Split('/');
         var found = calendars.FirstOrDefault(c => parts.Length == 4 && parts[3] == "calendarView" && (string)c!["id"]! == parts[2]);

@@ -67,6 +67,14 @@ public partial class Server : IDisposable
         response.Close();
     }
 
+    /// <summary>The data file's calendars as their lists answer them: without their events.</summary>
+    private static JsonArray WithoutEvents(JsonArray calendars) => new(calendars.Select(c =>
+    {
+        var calendar = c!.DeepClone().AsObject();
+        calendar.Remove("events");
+        return (JsonNode)calendar;
+    }).ToArray());
+
     private static string ReadBody(HttpListenerRequest request)
     {
         using var reader = new StreamReader(request.InputStream, request.ContentEncoding);
