@@ -3,7 +3,6 @@ using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Plugins.Groups;
 using Xunit;
 
-
 public class OutlookCalendarTests
 {
     /// <summary>
