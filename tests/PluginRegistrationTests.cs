@@ -6,7 +6,6 @@ using ClientPlugins.Timelines.OutlookCalendar;
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Xunit;
 
-
 /// <summary>
 /// Each calendar plug-in, started by the example as the host starts it, registers its timeline
 /// type with a factory, its source type, the add-timeline wizard created by the container, its
