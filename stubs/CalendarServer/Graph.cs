@@ -1,9 +1,11 @@
 // Stand-in server: the Microsoft Graph part (see Server.cs). Serves the data file's "graph" section:
 // me/calendars, me/calendars/{id}/calendarView (paged through @odata.nextLink) and me/mailboxSettings,
 // to a request carrying the section's bearer token. Event times in the file are local times of the
-// mailbox time zone, and are answered in that zone.
+// mailbox time zone. As Graph does, timed events are answered in the zone that the request's
+// Prefer: outlook.timezone="ZONE" header names, and in UTC without one; all-day events as stored.
 using System.Net;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace CalendarServer;
 
@@ -36,14 +38,22 @@ public partial class Server
         var rangeEnd = DateTimeOffset.Parse(query["endDateTime"]!).UtcDateTime;
         var events = found["events"]!.AsArray().Where(e => Utc(e!["start"]) < rangeEnd && Utc(e!["end"]) > rangeStart).ToList();
 
+        var answerZone = Regex.Match(request.Headers["Prefer"] ?? "", "outlook\\.timezone=\"([^\"]+)\"") is { Success: true } prefer ? prefer.Groups[1].Value : "UTC";
+        JsonObject Time(JsonNode e, string name) => new()
+        {
+            ["dateTime"] = (bool?)e["isAllDay"] == true ? (string)e[name]! :
+                TimeZoneInfo.ConvertTimeFromUtc(Utc(e[name]), TimeZoneInfo.FindSystemTimeZoneById(answerZone)).ToString("s"),
+            ["timeZone"] = answerZone
+        };
+
         var skip = int.Parse(query["$skip"] ?? "0");
         var page = new JsonObject
         {
             ["value"] = new JsonArray(events.Skip(skip).Take(GraphPageSize).Select(e =>
             {
                 var item = e!.DeepClone().AsObject();
-                item["start"] = new JsonObject { ["dateTime"] = (string)e!["start"]!, ["timeZone"] = timeZone };
-                item["end"] = new JsonObject { ["dateTime"] = (string)e!["end"]!, ["timeZone"] = timeZone };
+                item["start"] = Time(e!, "start");
+                item["end"] = Time(e!, "end");
                 return (JsonNode)item;
             }).ToArray())
         };

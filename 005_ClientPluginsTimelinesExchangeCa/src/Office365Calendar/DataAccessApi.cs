@@ -25,11 +25,13 @@ public class DataAccessApi
 
     public async IAsyncEnumerable<CalendarItem> GetCalendarItemsForCalendar(string accessToken, string calendarId, DateTime start, DateTime end)
     {
-        // The events come a page at a time; each page but the last names the next one.
+        // The events come a page at a time; each page but the last names the next one. Their times
+        // are asked for in the mailbox's own time zone, in which the importer reads them.
+        var timeZone = (await GetCalendarTimeZoneSetting(accessToken).ConfigureAwait(false)).TimeZone;
         var url = $"{_baseAddress}me/calendars/{Uri.EscapeDataString(calendarId)}/calendarView?startDateTime={Format(start)}&endDateTime={Format(end)}";
         while (url != null)
         {
-            var page = await Get<Page<CalendarItem>>(accessToken, url).ConfigureAwait(false);
+            var page = await Get<Page<CalendarItem>>(accessToken, url, timeZone).ConfigureAwait(false);
             foreach (var item in page.Value)
             {
                 yield return item;
@@ -43,10 +45,14 @@ public class DataAccessApi
 
     private static string Format(DateTime time) => Uri.EscapeDataString(time.ToUniversalTime().ToString("o"));
 
-    private static async Task<T> Get<T>(string accessToken, string url)
+    private static async Task<T> Get<T>(string accessToken, string url, string timeZone = null)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+        if (timeZone != null)
+        {
+            request.Headers.Add("Prefer", $"outlook.timezone=\"{timeZone}\"");
+        }
         using var response = await HttpClient.SendAsync(request).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<T>(JsonOptions).ConfigureAwait(false);
