@@ -93,12 +93,14 @@ public class DocumentTests : IDisposable
 
     [Theory]
     [InlineData("Plan… - Revu", "/new/Plan.pdf")]
+    [InlineData("Floor plan le… - Revu", "/long/Floor plan level 2.pdf")]
     [InlineData("Revu", "/app/Revu.pdf")]
     [InlineData("Plan - Viewer", null)]
     [InlineData("Unknown - Revu", null)]
+    [InlineData("Floor plan - Revu", null)]
     public void RevuTakesTheDocumentNameFromTheTitle(string title, string? name)
     {
-        WriteRevuCache(21, ("/new", "Plan.pdf", 2), ("/app", "Revu.pdf", 1));
+        WriteRevuCache(21, ("/new", "Plan.pdf", 2), ("/app", "Revu.pdf", 1), ("/old", "Floor plan level 1.pdf", 1), ("/long", "Floor plan level 2.pdf", 3));
 
         var document = new BluebeamRevuRetriever().GetDocument(new ApplicationInfo { ProcessName = "Revu", WindowTitle = title, ProductMajorPart = 21 });
 

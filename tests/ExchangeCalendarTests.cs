@@ -109,6 +109,22 @@ public class ExchangeCalendarTests : IDisposable
             """, output);
     }
 
+    /// <summary>A load that fails, here on a wrong stored password, is reported with its error.</summary>
+    [Fact]
+    public void DayViewReportsAFailedLoadWithItsError()
+    {
+        var file = SaveTimeline("old", new Dictionary<string, string>
+        {
+            [ExchangeCalendarPlugin.oldServer] = Convert.ToBase64String("wrong"u8), [ExchangeCalendarPlugin.oldEmail] = "old@example.com"
+        });
+
+        var (code, output) = Run("timeline", file, "--from", "2026-01-05", "--to", "2026-01-05", "--day-view");
+
+        Assert.Equal(1, code);
+        Assert.StartsWith("old: error: ", output);
+        Assert.Contains("401", output);
+    }
+
     /// <summary>
     /// With nothing selected only the default calendar is read, into the grey default group; each
     /// day is imported on its own, an event over midnight split between them and the all-day event

@@ -76,7 +76,7 @@ public class GoogleCalendarService
             await SetColors(timelineKey);
         }
 
-        var calendarService = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+        using var calendarService = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
         var events = await GoogleApiService.GetCalendarEventsAsync(calendarService, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
         return events;
@@ -84,7 +84,7 @@ public class GoogleCalendarService
 
     public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
     {
-        var calendarService = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+        using var calendarService = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
         var calendarList = (await GoogleApiService.GetCalendarListAsync(calendarService))
             .Items.Select(CalendarListEntryToCalendarListItem).ToArray();
@@ -94,13 +94,13 @@ public class GoogleCalendarService
 
     private async Task SetColors(string timelineKey)
     {
-        var calendarService = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+        using var calendarService = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
         CalendarColors = await GoogleApiService.GetColorsAsync(calendarService);
     }
 
     /// <summary>
-    /// Each call authorizes again and builds a new CalendarService; with stored tokens in the data
-    /// store this does not prompt, otherwise it opens the browser sign-in flow.
+    /// Each call authorizes again and builds a new CalendarService, which the caller disposes; with
+    /// stored tokens in the data store this does not prompt, otherwise it opens the browser sign-in flow.
     /// </summary>
     private async Task<CalendarService> GetCalendarServiceAsync(string timelineKey)
     {

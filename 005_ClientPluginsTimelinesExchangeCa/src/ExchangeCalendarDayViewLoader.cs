@@ -40,23 +40,30 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
     // Runs on a worker thread, so onLoadComplete is called off the caller's thread.
     ThreadHelper.QueueUserWorkItem(() =>
     {
-      // Every requested timeline receives its own activities, read for its own days, and an empty
-      // folder list.
-      var dict = timelinesWithTimestamps.Keys.ToDictionary(t => t, timeline =>
+      try
       {
-        var startDate = DayStartShift.Create(timeline, fromLocalTime);
-        // toLocalTime is the range's exclusive end, so its last day is the one just before it.
-        var endDate = DayStartShift.Create(timeline, toLocalTime.AddTicks(-1));
+        // Every requested timeline receives its own activities, read for its own days, and an empty
+        // folder list.
+        var dict = timelinesWithTimestamps.Keys.ToDictionary(t => t, timeline =>
+        {
+          var startDate = DayStartShift.Create(timeline, fromLocalTime);
+          // toLocalTime is the range's exclusive end, so its last day is the one just before it.
+          var endDate = DayStartShift.Create(timeline, toLocalTime.AddTicks(-1));
 
-        var activities = _office365CalenderService.GetActivities(_credentials,
-          timeline, () => _timelineEntityFactory.Create<Group>(timeline),
-          () => _timelineEntityFactory.Create<Activity>(timeline),
-          startDate,endDate, _globalAppSettings.LocalAppSettings.SelectedTargetExcludeFilter,
-          _iIpe.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift()).OrderBy(a => a.EndTime).ToArray();
-        return new DayViewLoadResult(activities, new Folder[0], null);
-      });
-      // The exception argument is always null here.
-      onLoadComplete(dict, null);
+          var activities = _office365CalenderService.GetActivities(_credentials,
+            timeline, () => _timelineEntityFactory.Create<Group>(timeline),
+            () => _timelineEntityFactory.Create<Activity>(timeline),
+            startDate,endDate, _globalAppSettings.LocalAppSettings.SelectedTargetExcludeFilter,
+            _iIpe.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift()).OrderBy(a => a.EndTime).ToArray();
+          return new DayViewLoadResult(activities, new Folder[0], null);
+        });
+        onLoadComplete(dict, null);
+      }
+      catch (Exception ex)
+      {
+        // A failure is reported with the error and a null result for every timeline.
+        onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(t => t, t => (DayViewLoadResult)null), ex);
+      }
     });
   }
 }

@@ -29,7 +29,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
     public static Activity[] GetEvents(List<OutlookCalendar> outlookCalendars, bool useCategories,
       Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, TimeSpan dayStartShift)
     {
-      dynamic outlook = null;
+      dynamic outlook = null, @namespace = null;
+      // The current calendar's folder, items and restricted items; released in finally if a
+      // calendar fails before its own release.
+      object applicationFolder = null, folderItems = null, appItem = null;
       try
       {
         try
@@ -55,7 +58,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
           outlook = Activator.CreateInstance(type);
         }
 
-        var @namespace = outlook.GetNamespace("MAPI");
+        @namespace = outlook.GetNamespace("MAPI");
         var activities = new List<Activity>();
         var outlookGroups = new OutlookGroups();
         try
@@ -93,7 +96,6 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         var filter = "[Start] <= \"" + to.ToString("g") + "\" AND [End] >= \"" + from.ToString("g") + "\"";
         foreach (var outlookCalendar in outlookCalendars)
         {
-          object applicationFolder;
           // A calendar with no id reads the default calendar folder (folder constant 9).
           if (outlookCalendar.OutlookCalendarId == null)
             applicationFolder = @namespace.GetType().InvokeMember("GetDefaultFolder",
@@ -107,7 +109,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
               null,
               @namespace,
               new object[] {outlookCalendar.OutlookCalendarId});
-          var folderItems = applicationFolder.GetType().InvokeMember("Items",
+          folderItems = applicationFolder.GetType().InvokeMember("Items",
             BindingFlags.GetProperty,
             null,
             applicationFolder,
@@ -125,7 +127,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             null,
             folderItems,
             new object[] {true});
-          var appItem = folderItems.GetType().InvokeMember("Restrict",
+          appItem = folderItems.GetType().InvokeMember("Restrict",
             BindingFlags.InvokeMethod,
             null,
             folderItems,
@@ -159,7 +161,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             // Recheck after Restrict: timed items must overlap the window and have a positive
             // length; all-day items are kept only if they start no later than the shifted start of
             // the window's day.
-            if ((!allDayEvent && start <= to && end >= from && start < end) ||
+            if ((!allDayEvent && start < to && end > from && start < end) ||
                 (allDayEvent &&
                  start.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift)))
             {
@@ -236,16 +238,19 @@ namespace ClientPlugins.Timelines.OutlookCalendar
               null);
           }
 
+          Marshal.ReleaseComObject(appItem);
           Marshal.ReleaseComObject(folderItems);
           Marshal.ReleaseComObject(applicationFolder);
+          appItem = folderItems = applicationFolder = null;
         }
-
-        Marshal.ReleaseComObject(@namespace);
 
         return activities.ToArray();
       }
       finally
       {
+        foreach (var comObject in new[] { appItem, folderItems, applicationFolder, (object) @namespace })
+          if (comObject != null)
+            Marshal.ReleaseComObject(comObject);
         if (outlook != null)
           Marshal.ReleaseComObject(outlook);
       }

@@ -126,7 +126,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 					? Translation.Current["Google Calendar [UserDisplayName]'s account"]
 					: State.EditedTimeline.DisplayName;
 
-                await LoadCalendarListAsync();
+                try
+                {
+                    await LoadCalendarListAsync();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
 
             // Editing keeps the timeline's existing account, so signing in again is only allowed
@@ -142,6 +149,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             try
             {
+                Error = null;
                 IsRefreshing = true;
                 ShowCancelButton = true;
 
@@ -166,15 +174,17 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 cancellationTokenSource = null;
             }
 
-            // Runs even after a failed or cancelled sign-in, so a load failure reports its own
-            // error in place of the earlier one.
-            try
+            // Only after a sign-in: without a credential the load would start another sign-in.
+            if (credential != null)
             {
-                await LoadCalendarListAsync();
-            }
-            catch (Exception ex)
-            {
-                Error = ex;
+                try
+                {
+                    await LoadCalendarListAsync();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
 
             // Tells the host the result of CanMoveToNextPage may have changed after connecting.
@@ -229,9 +239,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // Fixed refresh interval of three minutes for every saved timeline.
             newTimeline.UpdateInterval = TimeSpan.FromMinutes(3);
 
-            // Assumes the calendar list has been loaded; the checked items are the only ones
-            // stored.
-            var calendarListItems = CalendarList.Where(c => c.IsChecked).ToArray();
+            // The checked items are the only ones stored; a list that was never loaded has none.
+            var calendarListItems = CalendarList?.Where(c => c.IsChecked).ToArray() ?? [];
 
             // At least one calendar must be chosen; the page stays open and shows the message.
             if (!calendarListItems.Any())

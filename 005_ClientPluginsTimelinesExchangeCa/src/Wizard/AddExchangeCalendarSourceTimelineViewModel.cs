@@ -274,12 +274,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 		/// </summary>
 		protected override void OnCancel()
 		{
-			if (_cancellationTokenSource != null)
+			// Read once: the finally block in RefreshTokenAndGetCalendars may clear the field on a
+			// pool thread meanwhile.
+			var cancellationTokenSource = _cancellationTokenSource;
+			if (cancellationTokenSource != null)
 			{
-				_cancellationTokenSource.Cancel();
+				cancellationTokenSource.Cancel();
 				// The field is not cleared after disposal; the finally block in
 				// RefreshTokenAndGetCalendars clears it.
-				_cancellationTokenSource.Dispose();
+				cancellationTokenSource.Dispose();
 
 				OnCloseRequested(MessageButtons.Cancel);
 			}

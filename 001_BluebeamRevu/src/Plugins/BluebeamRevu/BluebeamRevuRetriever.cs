@@ -62,9 +62,14 @@ public class BluebeamRevuRetriever
             UpdateCache(majorVersion);
 
             IReadOnlyDictionary<string, DocumentFile>? records = _records.GetValueOrDefault(majorVersion);
-            // A trailing ellipsis is dropped so a shortened title can still match the full stem,
-            // e.g. "Plan…" looks up "Plan".
-            DocumentFile? record = records?.GetValueOrDefault(documentName.TrimEnd('…'));
+            // A trailing ellipsis is dropped so a shortened title can still match the full stem:
+            // "Plan…" looks up "Plan", else the newest stem that starts with "Plan".
+            string stem = documentName.TrimEnd('…');
+            DocumentFile? record = records?.GetValueOrDefault(stem);
+            if (record == null && stem != documentName)
+            {
+                record = records?.Where(r => r.Key.StartsWith(stem, StringComparison.Ordinal)).Select(r => r.Value).MaxBy(d => d.LastWriteUtc);
+            }
 
             if (record == null)
             {
