@@ -119,14 +119,14 @@ internal class EmbeddedData
       int length = reader.ReadInt32() ^ 868143039;
       string typeName = reader.ReadString();
       byte elementKind = reader.ReadByte();
-      if (elementKind == (byte) 1)
+      if (elementKind == 1)
       {
         byte[] bytes = new byte[length];
         reader.Read(bytes, 0, length);
         return bytes;
       }
-      if (elementKind == (byte) 2)
-        return (Array) reader.ReadChars(length);
+      if (elementKind == 2)
+        return reader.ReadChars(length);
       // throwOnError makes a type name that cannot be resolved fail here instead of giving null.
       Array array = Array.CreateInstance(Type.GetType(typeName, throwOnError: true), length);
       EmbeddedData.ResourceArrays.ReadElements(elementKind, array, length, reader);
@@ -145,37 +145,37 @@ internal class EmbeddedData
         switch (elementKind)
         {
           case 3:
-            value = (object) reader.ReadBoolean();
+            value = reader.ReadBoolean();
             break;
           case 4:
-            value = (object) reader.ReadDouble();
+            value = reader.ReadDouble();
             break;
           case 5:
-            value = (object) reader.ReadInt16();
+            value = reader.ReadInt16();
             break;
           case 6:
-            value = (object) reader.ReadInt32();
+            value = reader.ReadInt32();
             break;
           case 7:
-            value = (object) reader.ReadInt64();
+            value = reader.ReadInt64();
             break;
           case 8:
-            value = (object) reader.ReadSByte();
+            value = reader.ReadSByte();
             break;
           case 9:
-            value = (object) reader.ReadSingle();
+            value = reader.ReadSingle();
             break;
           case 10:
-            value = (object) reader.ReadUInt16();
+            value = reader.ReadUInt16();
             break;
           case 11:
-            value = (object) reader.ReadUInt32();
+            value = reader.ReadUInt32();
             break;
           case 12:
-            value = (object) reader.ReadUInt64();
+            value = reader.ReadUInt64();
             break;
           case 13:
-            value = (object) reader.ReadDecimal();
+            value = reader.ReadDecimal();
             break;
           // An unknown kind throws on the first element, leaving the array partly filled.
           default:
