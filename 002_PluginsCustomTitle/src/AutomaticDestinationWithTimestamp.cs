@@ -24,7 +24,6 @@ namespace Plugins.CustomTitle
 		}
 
 		public AutomaticDestinationWithTimestamp(AutomaticDestination automaticDestination, DateTime timestamp)
-			: base()
 		{
 			m_AutomaticDestination = automaticDestination;
 			m_Timestamp = timestamp;

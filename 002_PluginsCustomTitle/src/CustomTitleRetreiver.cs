@@ -12,7 +12,7 @@ namespace Plugins.CustomTitle;
 /// <summary>
 /// Caching is turned off at this level because the retriever keeps its own RecentFileCache.
 /// </summary>
-[DocumentRetreiver(DocumentCacheOption = ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentCacheOption.None, CallOrder = 11)]
+[DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.None, CallOrder = 11)]
 public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable {
 
     private readonly object _lock = new();

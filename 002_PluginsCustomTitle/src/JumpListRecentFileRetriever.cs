@@ -17,7 +17,7 @@ public class JumpListRecentFileRetriever
     private readonly TimeSpan _refreshInterval;
     private readonly string[] _excludedAppIds;
     private readonly Dictionary<string, AutomaticDestinationWithTimestamp> _destinations;
-    private readonly LruCache<int, string> _hashCache;
+    private readonly LruCache<int, string> _processDestinationCache;
     private readonly object _lock;
     private bool _providerRegistered;
     private bool _isEnabled;
@@ -32,19 +32,18 @@ public class JumpListRecentFileRetriever
     {
         _maxAge = TimeSpan.FromDays(7.0);
         _refreshInterval = TimeSpan.FromHours(7.0);
-        string[] value = new[]
+        _excludedAppIds = new[]
         {
             ApplicationUnderManicTime.Unknown.Value,
             Constants.Outlook
         };
-        _excludedAppIds = value;
         _destinations = new Dictionary<string, AutomaticDestinationWithTimestamp>();
-        _hashCache = new LruCache<int, string>(
-            new int?(20),
-            new TimeSpan?(TimeSpan.FromHours(1.0)),
-            new int?(),
+        _processDestinationCache = new LruCache<int, string>(
+            20,
+            TimeSpan.FromHours(1.0),
+            null,
             keyComparingFunc: null,
-            new TimeSpan?(),
+            null,
             retrieveLocked: false);
         _lock = new object();
     }
@@ -75,8 +74,8 @@ public class JumpListRecentFileRetriever
                     : this.FindRecentFile(fileName);
                 if (recentFile.IsNull())
                     return (null, true);
-                // Path holds the AppId, which is the destination's file name.
-                _hashCache.Add(processId, recentFile.Path!);
+                // The AppId is the destination's file name.
+                _processDestinationCache.Add(processId, recentFile.AppId!);
                 return (recentFile.OriginalPath, true);
             }
             catch (Exception ex)
@@ -87,42 +86,37 @@ public class JumpListRecentFileRetriever
         }
     }
 
-    private (string? Path, string? OriginalPath, DateTimeOffset? LastModified) FindRecentFile(
+    private (string? AppId, string? OriginalPath, DateTimeOffset? LastModified) FindRecentFile(
         string fileName)
     {
         this.RefreshDestinations(null);
         return this.FindInDestinations(fileName, _destinations.Values.ToArray());
     }
 
-    private (string? Path, string? OriginalPath, DateTimeOffset? LastModified) FindRecentFile(
+    private (string? AppId, string? OriginalPath, DateTimeOffset? LastModified) FindRecentFile(
         AutomaticDestinationWithTimestamp value,
         string fileName)
     {
         this.RefreshDestinations(value);
-        string str = fileName;
-        AutomaticDestinationWithTimestamp[] destinations = new AutomaticDestinationWithTimestamp[1]
-        {
-            value
-        };
-        var recentFile = this.FindInDestinations(str, destinations);
+        var recentFile = this.FindInDestinations(fileName, value);
         // The single given destination is tried first; an empty result falls back to scanning
         // every known destination, which refreshes all of them again.
         return !recentFile.IsNull() ? recentFile : this.FindRecentFile(fileName);
     }
 
     /// <summary>
-    /// Maps a window hash to a destination file name, then to its parsed list; either lookup
+    /// Maps a process id to a destination file name, then to its parsed list; either lookup
     /// missing yields null.
     /// </summary>
-    private AutomaticDestinationWithTimestamp? GetCachedDestination(int hashCode)
+    private AutomaticDestinationWithTimestamp? GetCachedDestination(int processId)
     {
-        var valueOrDefault1 = _hashCache.GetValueOrDefault(hashCode);
-        if (valueOrDefault1 == null)
+        var destinationFileName = _processDestinationCache.GetValueOrDefault(processId);
+        if (destinationFileName == null)
             return null;
-        return _destinations.GetValueOrDefault(valueOrDefault1);
+        return _destinations.GetValueOrDefault(destinationFileName);
     }
 
-    private (string? Path, string? OriginalPath, DateTimeOffset? LastModified) FindInDestinations(
+    private (string? AppId, string? OriginalPath, DateTimeOffset? LastModified) FindInDestinations(
         string fileName,
         params AutomaticDestinationWithTimestamp[] destinations)
     {
@@ -139,7 +133,7 @@ public class JumpListRecentFileRetriever
                 {
                     return new Quad<string, string, DateTimeOffset, string>(
                         item.First.Path,
-                        System.IO.Path.GetFileName(item.First.Path),
+                        Path.GetFileName(item.First.Path),
                         item.First.LastModified,
                         item.Second);
                 }
@@ -155,17 +149,7 @@ public class JumpListRecentFileRetriever
             .OrderByDescending(je => je!.Third)
             .ToArray()
             .FirstOrDefault(je => IsDirectPathMatch(je!.Second, fileName));
-        // The tuple slot named Path holds the AppId and OriginalPath holds the full path, as the
-        // code assigns them.
-        string? str1 = jumpListEntry != null ? jumpListEntry.Fourth : null;
-        string? str2 = jumpListEntry != null ? jumpListEntry.First : null;
-        DateTimeOffset? nullable;
-        if (jumpListEntry == null)
-            nullable = null;
-        else
-            nullable = new DateTimeOffset?(jumpListEntry.Third);
-
-        return (str1, str2, nullable);
+        return (jumpListEntry?.Fourth, jumpListEntry?.First, jumpListEntry?.Third);
     }
 
     private void RefreshDestinations(AutomaticDestinationWithTimestamp? newerValue = null)
@@ -173,10 +157,10 @@ public class JumpListRecentFileRetriever
         var recentDestinations = this.GetRecentDestinationFiles(newerValue != null ? newerValue.AutomaticDestination.SourceFile : null);
         foreach (var rd in recentDestinations)
         {
-            var valueOrDefault = _destinations.GetValueOrDefault(rd.FileName);
+            var loadedDestination = _destinations.GetValueOrDefault(rd.FileName);
             // A file is reparsed only if it changed since it was last loaded; an unchanged file
             // keeps its earlier parsed list.
-            if (valueOrDefault != null && rd.LastWriteTime <= valueOrDefault.Timestamp)
+            if (loadedDestination != null && rd.LastWriteTime <= loadedDestination.Timestamp)
                 continue;
             var automaticDestination = JumpList.JumpList.LoadAutoJumplist(rd.FullPath);
             _destinations[rd.FileName] = new AutomaticDestinationWithTimestamp(automaticDestination, rd.LastWriteTime);
@@ -188,10 +172,8 @@ public class JumpListRecentFileRetriever
             .Where(IsExpired)
             .Select(ad => ad.AutomaticDestination.AppId.AppId)
             .ToArray();
-        string[] strArray = valuesToRemove;
-        for (int index = 0; index < strArray.Length; ++index)
+        foreach (var key in valuesToRemove)
         {
-            var key = strArray[index];
             _destinations.Remove(key);
         }
     }
@@ -238,12 +220,12 @@ public class JumpListRecentFileRetriever
             return false;
         if (!name.StartsWith(searchText, StringComparison.OrdinalIgnoreCase))
             return false;
-        string str = name.Substring(searchText.Length);
+        string suffix = name.Substring(searchText.Length);
         // A suffix like "~x.docx" counts as a match only if it holds exactly one dot, so the
         // leftover part after the search text is one extension with nothing further.
-        if (str.StartsWith("~") && str.LastIndexOf('.') == str.IndexOf('.'))
+        if (suffix.StartsWith("~") && suffix.LastIndexOf('.') == suffix.IndexOf('.'))
             return true;
-        return str == string.Empty;
+        return suffix == string.Empty;
     }
 
     private bool IsExpired(AutomaticDestinationWithTimestamp destination)
