@@ -52,8 +52,8 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
             // from midnight to midnight.
             Activity[] events = _googleCalendarImporter.GetEvents(calendarTimeline.TimelineKey, createGroup, createActivity,
                 calendarTimeline.CalendarsToShow,
-                WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan)dayStartShift),
-                WindowsDayStartShiftHelper.AsEndDateTime(date, (TimeSpan)dayStartShift));
+                WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift),
+                WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift));
 
             // Each day's events come out latest-ending first, matching the reverse order of the
             // days.

@@ -25,7 +25,7 @@ public class GoogleCalendarPlugin
     /// This is a translation key, not display text; both type names are looked up through the
     /// translator.
     /// </summary>
-    private const string TimelineName = "ManicTime.Plugin.GoogleCalendar.Name";
+    private const string NameLocalizationKey = "ManicTime.Plugin.GoogleCalendar.Name";
 
     public GoogleCalendarPlugin(
         ITranslator translator,
@@ -37,7 +37,7 @@ public class GoogleCalendarPlugin
     {
         var sourceType = new SourceType(
             SourceTypeName, 
-            translator.GetTranslation(TimelineName), 
+            translator.GetTranslation(NameLocalizationKey), 
             isLocal: false, 
             [], 
             hasMultipleEnabledTimelines: true, 
@@ -47,7 +47,7 @@ public class GoogleCalendarPlugin
         
         var timelineType = new TimelineType(
             TimelineTypeName, 
-            translator.GetTranslation(TimelineName),
+            translator.GetTranslation(NameLocalizationKey),
             SourceTypeName,
             SourceDataItems: [],
             SourceSettings: [],

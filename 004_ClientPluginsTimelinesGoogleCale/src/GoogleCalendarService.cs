@@ -126,16 +126,16 @@ public class GoogleCalendarService
         return Color.FromArgb(color.A, color.R, color.G, color.B);
     }
 
-    private GoogleCalendarListItem CalendarListEntryToCalendarListItem(CalendarListEntry s)
+    private GoogleCalendarListItem CalendarListEntryToCalendarListItem(CalendarListEntry calendarListEntry)
     {
         // Every calendar starts unchecked; choosing calendars is left to the caller.
         return new GoogleCalendarListItem
         {
             IsChecked = false,
-            Summary = s.Summary,
-            Id = s.Id,
-            Description = s.Description,
-            BackgroundColor = new SolidColorBrush(ColorFromInt(s.BackgroundColor.ToArgb())),
+            Summary = calendarListEntry.Summary,
+            Id = calendarListEntry.Id,
+            Description = calendarListEntry.Description,
+            BackgroundColor = new SolidColorBrush(ColorFromInt(calendarListEntry.BackgroundColor.ToArgb())),
         };
     }
 }

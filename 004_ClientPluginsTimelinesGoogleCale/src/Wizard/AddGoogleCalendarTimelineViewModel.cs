@@ -99,7 +99,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         /// An existing timeline counts as connected without a fresh credential; for a new one a
         /// credential is required. Either way any recorded Error makes this false.
         /// </summary>
-        public bool ConnectionSuccessful { get => State.EditedTimeline != null || credential != null ? Error == null : false; }
+        public bool ConnectionSuccessful { get => (State.EditedTimeline != null || credential != null) && Error == null; }
 
         public AddGoogleCalendarTimelineViewModel(ITimelineFactory timelineFactory, GoogleCalendarService googleCalendarService)
         {
