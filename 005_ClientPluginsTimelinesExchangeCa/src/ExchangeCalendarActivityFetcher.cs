@@ -19,20 +19,20 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
   private readonly ITimelineEntityFactory _timelineEntityFactory;
   private readonly Office365Credentials _credentials;
   private readonly Office365CalendarService _office365CalenderService;
-  private readonly IPE _iIpe;
+  private readonly IPE _passwordDecryptor;
   private readonly GlobalAppSettings _globalAppSettings;
 
   public ExchangeCalendarActivityFetcher(
     ITimelineEntityFactory timelineEntityFactory,
     Office365Credentials credentials,
     Office365CalendarService office365CalenderService,
-    IPE iIpe,
+    IPE passwordDecryptor,
     GlobalAppSettings globalAppSettings)
   {
     _timelineEntityFactory = timelineEntityFactory;
     _credentials = credentials;
     _office365CalenderService = office365CalenderService;
-    _iIpe = iIpe;
+    _passwordDecryptor = passwordDecryptor;
     _globalAppSettings = globalAppSettings;
   }
 
@@ -44,7 +44,7 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
     // events sorted by when they finish.
     var activities = _office365CalenderService.GetActivities(_credentials, timeline, () => _timelineEntityFactory.Create<Group>(timeline),
       () => _timelineEntityFactory.Create<Activity>(timeline), startDate, endDate, _globalAppSettings.LocalAppSettings.SelectedTargetExcludeFilter,
-      _iIpe.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift()).OrderBy(a => a.EndTime);
+      _passwordDecryptor.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift()).OrderBy(a => a.EndTime);
     // Iterator method: nothing is fetched until the caller starts enumerating, and each
     // enumeration calls the service again.
     foreach (var activity in activities)

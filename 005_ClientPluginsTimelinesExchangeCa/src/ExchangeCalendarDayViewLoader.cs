@@ -16,20 +16,20 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
   private readonly ITimelineEntityFactory _timelineEntityFactory;
   private readonly Office365Credentials _credentials;
   private readonly Office365CalendarService _office365CalenderService;
-  private readonly IPE _iIpe;
+  private readonly IPE _passwordDecryptor;
   private readonly GlobalAppSettings _globalAppSettings;
 
   public ExchangeCalendarDayViewLoader(
     ITimelineEntityFactory timelineEntityFactory,
     Office365Credentials credentials,
     Office365CalendarService office365CalenderService,
-    IPE iIpe,
+    IPE passwordDecryptor,
     GlobalAppSettings globalAppSettings)
   {
     _timelineEntityFactory = timelineEntityFactory;
     _credentials = credentials;
     _office365CalenderService = office365CalenderService;
-    _iIpe = iIpe;
+    _passwordDecryptor = passwordDecryptor;
     _globalAppSettings = globalAppSettings;
   }
 
@@ -54,7 +54,7 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
             timeline, () => _timelineEntityFactory.Create<Group>(timeline),
             () => _timelineEntityFactory.Create<Activity>(timeline),
             startDate,endDate, _globalAppSettings.LocalAppSettings.SelectedTargetExcludeFilter,
-            _iIpe.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift()).OrderBy(a => a.EndTime).ToArray();
+            _passwordDecryptor.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift()).OrderBy(a => a.EndTime).ToArray();
           return new DayViewLoadResult(activities, new Folder[0], null);
         });
         onLoadComplete(dict, null);

@@ -81,7 +81,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
 					var activity = getNewActivity();
 
 					activity.SourceId = calendarItem.Id;
-					activity.DisplayName = calendarItem.Subject + (string.IsNullOrEmpty(calendarItem.Location?.DisplayName) ? "" : $" | {calendarItem.Location.DisplayName} ") + (calendarItem.Categories!=null && calendarItem.Categories.Count > 0 ? $" ({string.Join(", ", (List<object>) calendarItem.Categories)})" : "");
+					activity.DisplayName = calendarItem.Subject + (string.IsNullOrEmpty(calendarItem.Location?.DisplayName) ? "" : $" | {calendarItem.Location.DisplayName} ") + (calendarItem.Categories!=null && calendarItem.Categories.Count > 0 ? $" ({string.Join(", ", calendarItem.Categories)})" : "");
 					var title = calendarItem.Subject;
 
 					activity.Group = group;
@@ -113,7 +113,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
 			group.DisplayKey = group.DisplayName;
 			group.Color = ColorHelper.RgbValuesToColor(100, 100, 100);
 			group.SourceId = "Exchange calendar";
-			return @group;
+			return group;
 		}
 
 		private static Group ExchangeCalendarGroup(this Group group, string name, string color) {
@@ -129,8 +129,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
 		private static Activity[] GetEvents(Func<Activity> getNewActivity, Func<Group> getNewGroup, CalendarItemType[] oldApiCalendarItems, DateTime from, DateTime to, TimeSpan dayStartShift) {
 			var activities = new List<Activity>();
 			var oldGroup = getNewGroup();
-
-			activities = new List<Activity>();
 
 			oldGroup.DisplayName = "Exchange calendar";
 			oldGroup.DisplayKey = oldGroup.DisplayName;

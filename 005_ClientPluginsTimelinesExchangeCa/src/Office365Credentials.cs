@@ -54,9 +54,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 ValidUntilUtc = DateTimeOffset.MinValue;
             }
             AccessToken = timeline.AccessToken;
-            // Each character of the saved string is narrowed to one byte, so this round-trips only
-            // when every stored code point is below 256.
-            SerializedTokenCache = timeline.SerializedTokenCache.Select(codePoint => (byte)codePoint).ToArray();
+            // Each saved value is narrowed back to the byte it was widened from.
+            SerializedTokenCache = timeline.SerializedTokenCache.Select(b => (byte)b).ToArray();
             SerializedTokenCacheFormat = timeline.SerializedTokenCacheFormat;
         }
     }

@@ -72,12 +72,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
 				// The edited timeline is assumed to be an ExchangeCalendarTimeline; any other type
 				// throws here.
-				var t = (ExchangeCalendarTimeline) State.EditedTimeline;
-				if (t.AccessToken != null)
+				var editedTimeline = (ExchangeCalendarTimeline) State.EditedTimeline;
+				if (editedTimeline.AccessToken != null)
 				{
 					// Stored credentials are loaded before the refresh below so the silent refresh
 					// can use them.
-					_credentials.SetGlobalCredentialsFromTimelineOptions(t);
+					_credentials.SetGlobalCredentialsFromTimelineOptions(editedTimeline);
 				}
 
 				_isExistingTimeline = true;
@@ -109,8 +109,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 					_cancellationTokenSource = new CancellationTokenSource();
 					// Interactive sign-in is only allowed for a new timeline; an existing one
 					// passes false and must refresh from its stored credentials.
-					var refreshTokenTask = _authentication.RefreshTokenSilentlyAsync(!_isExistingTimeline, _cancellationTokenSource.Token).ConfigureAwait(false);
-					await refreshTokenTask;
+					await _authentication.RefreshTokenSilentlyAsync(!_isExistingTimeline, _cancellationTokenSource.Token).ConfigureAwait(false);
 					// ConfigureAwait(false) means the code after this may run on a pool thread,
 					// which is why re-enabling the command below is marshalled to the dispatcher.
 					await GetOffice365Calendars().ConfigureAwait(false);
@@ -232,7 +231,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
 				// The check runs after the credential fields have been written, so an edited
 				// timeline already holds the new values even when saving stops here.
-				if (selectedCalendars.Any() != true)
+				if (!selectedCalendars.Any())
 				{
 					ViewHelper.ShowMessage(Application.Current.MainWindow, Translation.Current["AddExchangeCalendarSourceTimelineView.MessageSelectCalendars"], Translation.Current["AddItem.MessageBoxTitle"], MessageButtons.Ok);
 					NoCalendarsSelectedMessageVisible = true;
@@ -290,8 +289,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
 		private bool EnableTestConnection()
 		{
-			var ret = TestConnectionCommand.CanExecute = true;
-			return ret;
+			return TestConnectionCommand.CanExecute = true;
 		}
 
 		#region Properties
