@@ -58,11 +58,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             )), null);
 
                         }
-                        catch (Exception ex2)
+                        catch (Exception ex)
                         {
-                            ApplicationLog.WriteError(ex2);
+                            ApplicationLog.WriteError(ex);
                             onLoadComplete(new[] { timeline }.ToDictionary(a => a,
-                                _ => (DayViewLoadResult)null), ex2);
+                                _ => (DayViewLoadResult)null), ex);
                         }
                     }
                 }

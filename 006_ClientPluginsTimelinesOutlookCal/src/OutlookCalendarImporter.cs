@@ -32,7 +32,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
       dynamic outlook = null, @namespace = null;
       // The current calendar's folder, items and restricted items; released in finally if a
       // calendar fails before its own release.
-      object applicationFolder = null, folderItems = null, appItem = null;
+      object calendarFolder = null, folderItems = null, restrictedItems = null;
       try
       {
         try
@@ -54,8 +54,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         {
           // No active object found, so create a new one
           ApplicationLog.WriteError(ex);
-          Type type = Type.GetTypeFromProgID("Outlook.Application");
-          outlook = Activator.CreateInstance(type);
+          outlook = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
         }
 
         @namespace = outlook.GetNamespace("MAPI");
@@ -66,19 +65,19 @@ namespace ClientPlugins.Timelines.OutlookCalendar
           var outlookCategories = @namespace.Categories;
           // Every category becomes a group keyed by its name, so appointments can later be matched
           // to it by category name.
-          foreach (var objCategory in (System.Collections.IEnumerable) outlookCategories)
+          foreach (var category in (System.Collections.IEnumerable) outlookCategories)
           {
             var group = getNewGroup();
-            group.DisplayName = objCategory.GetType().InvokeMember("Name",
+            group.DisplayName = category.GetType().InvokeMember("Name",
               BindingFlags.GetProperty,
               null,
-              objCategory,
+              category,
               new object[] {}).ToString();
 
-            group.Color = OutlookGroups.MapOutlookColorToColor((int) objCategory.GetType().InvokeMember("CategoryColor",
+            group.Color = OutlookGroups.MapOutlookColorToColor((int) category.GetType().InvokeMember("CategoryColor",
               BindingFlags.GetProperty,
               null,
-              objCategory,
+              category,
               new object[] {}));
             group.DisplayKey = group.DisplayName;
             group.SourceId = group.DisplayName;
@@ -98,21 +97,21 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         {
           // A calendar with no id reads the default calendar folder (folder constant 9).
           if (outlookCalendar.OutlookCalendarId == null)
-            applicationFolder = @namespace.GetType().InvokeMember("GetDefaultFolder",
+            calendarFolder = @namespace.GetType().InvokeMember("GetDefaultFolder",
               BindingFlags.InvokeMethod,
               null,
               @namespace,
               new object[] {9});
           else
-            applicationFolder = @namespace.GetType().InvokeMember("GetFolderFromID",
+            calendarFolder = @namespace.GetType().InvokeMember("GetFolderFromID",
               BindingFlags.InvokeMethod,
               null,
               @namespace,
               new object[] {outlookCalendar.OutlookCalendarId});
-          folderItems = applicationFolder.GetType().InvokeMember("Items",
+          folderItems = calendarFolder.GetType().InvokeMember("Items",
             BindingFlags.GetProperty,
             null,
-            applicationFolder,
+            calendarFolder,
             null);
 
           // Sort and IncludeRecurrences must both be set before Restrict so that recurring
@@ -127,15 +126,15 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             null,
             folderItems,
             new object[] {true});
-          appItem = folderItems.GetType().InvokeMember("Restrict",
+          restrictedItems = folderItems.GetType().InvokeMember("Restrict",
             BindingFlags.InvokeMethod,
             null,
             folderItems,
             new object[] {filter});
-          var objApp = appItem.GetType().InvokeMember("GetFirst",
+          var appointment = restrictedItems.GetType().InvokeMember("GetFirst",
             BindingFlags.InvokeMethod,
             null,
-            appItem,
+            restrictedItems,
             null);
 
           var group = getNewGroup();
@@ -152,11 +151,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
           // "standup" share one group, named after whichever came first.
           var label = new Dictionary<string, Group>();
 
-          while (objApp != null)
+          while (appointment != null)
           {
-            var start = (DateTime) objApp.GetType().InvokeMember("Start", BindingFlags.GetProperty, null, objApp, null);
-            var end = (DateTime) objApp.GetType().InvokeMember("End", BindingFlags.GetProperty, null, objApp, null);
-            var allDayEvent = (bool) objApp.GetType().InvokeMember("AllDayEvent", BindingFlags.GetProperty, null, objApp,
+            var start = (DateTime) appointment.GetType().InvokeMember("Start", BindingFlags.GetProperty, null, appointment, null);
+            var end = (DateTime) appointment.GetType().InvokeMember("End", BindingFlags.GetProperty, null, appointment, null);
+            var allDayEvent = (bool) appointment.GetType().InvokeMember("AllDayEvent", BindingFlags.GetProperty, null, appointment,
               null);
             // Recheck after Restrict: timed items must overlap the window and have a positive
             // length; all-day items are kept only if they start no later than the shifted start of
@@ -165,22 +164,22 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 (allDayEvent &&
                  start.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift)))
             {
-              var subject = objApp.GetType()
-                .InvokeMember("Subject", BindingFlags.GetProperty, null, objApp, null).ToString();
-              var location = objApp.GetType()
-                .InvokeMember("Location", BindingFlags.GetProperty, null, objApp, null).ToString();
-              var body = objApp.GetType().InvokeMember("Body", BindingFlags.GetProperty, null, objApp, null).ToString();
-              var organizer = objApp.GetType()
-                .InvokeMember("Organizer", BindingFlags.GetProperty, null, objApp, null).ToString();
-              var entryId = objApp.GetType()
-                .InvokeMember("EntryID", BindingFlags.GetProperty, null, objApp, null).ToString();
+              var subject = appointment.GetType()
+                .InvokeMember("Subject", BindingFlags.GetProperty, null, appointment, null).ToString();
+              var location = appointment.GetType()
+                .InvokeMember("Location", BindingFlags.GetProperty, null, appointment, null).ToString();
+              var body = appointment.GetType().InvokeMember("Body", BindingFlags.GetProperty, null, appointment, null).ToString();
+              var organizer = appointment.GetType()
+                .InvokeMember("Organizer", BindingFlags.GetProperty, null, appointment, null).ToString();
+              var entryId = appointment.GetType()
+                .InvokeMember("EntryID", BindingFlags.GetProperty, null, appointment, null).ToString();
               var activity = getNewActivity();
               activity.SourceId = entryId;
               // For example, subject "Sync" and organizer "Ann" give "Sync (from Ann)".
               activity.DisplayName = subject + (!string.IsNullOrEmpty(organizer) ? @" (from " + organizer + ")" : "");
 
-              var categories = objApp.GetType()
-                .InvokeMember("Categories", BindingFlags.GetProperty, null, objApp, null).ToString();
+              var categories = appointment.GetType()
+                .InvokeMember("Categories", BindingFlags.GetProperty, null, appointment, null).ToString();
               if (useCategories)
               {
                 activity.Group = outlookGroups.GetGroup(categories);
@@ -230,25 +229,25 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             }
 
             // Released before GetNext so only one item is held at a time.
-            Marshal.ReleaseComObject(objApp);
-            objApp = appItem.GetType().InvokeMember("GetNext",
+            Marshal.ReleaseComObject(appointment);
+            appointment = restrictedItems.GetType().InvokeMember("GetNext",
               BindingFlags.InvokeMethod,
               null,
-              appItem,
+              restrictedItems,
               null);
           }
 
-          Marshal.ReleaseComObject(appItem);
+          Marshal.ReleaseComObject(restrictedItems);
           Marshal.ReleaseComObject(folderItems);
-          Marshal.ReleaseComObject(applicationFolder);
-          appItem = folderItems = applicationFolder = null;
+          Marshal.ReleaseComObject(calendarFolder);
+          restrictedItems = folderItems = calendarFolder = null;
         }
 
         return activities.ToArray();
       }
       finally
       {
-        foreach (var comObject in new[] { appItem, folderItems, applicationFolder, (object) @namespace })
+        foreach (var comObject in new[] { restrictedItems, folderItems, calendarFolder, (object) @namespace })
           if (comObject != null)
             Marshal.ReleaseComObject(comObject);
         if (outlook != null)
@@ -303,10 +302,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
     /// Walks a folder collection with GetFirst/GetNext. Any failure in one folder is logged and
     /// skipped, so the walk continues with its siblings.
     /// </summary>
-    private static void GetFolders(List<OutlookCalendarFolder> folders, string parentFolderPath, object folder, int level)
+    private static void GetFolders(List<OutlookCalendarFolder> folders, string parentFolderPath, object folderCollection, int level)
     {
-      var currentFolder = folder.GetType().InvokeMember("GetFirst",
-        BindingFlags.InvokeMethod, null, folder, null);
+      var currentFolder = folderCollection.GetType().InvokeMember("GetFirst",
+        BindingFlags.InvokeMethod, null, folderCollection, null);
       while (currentFolder != null)
       {
         try
@@ -316,13 +315,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             new object[] { })?.ToString();
 
           // DefaultItemType 1 marks a folder that holds calendar items.
-          var insideDefaultCalendar = (int)currentFolder.GetType().InvokeMember("DefaultItemType", 
+          var isCalendarFolder = (int)currentFolder.GetType().InvokeMember("DefaultItemType", 
             BindingFlags.GetProperty, null, currentFolder, new object[] { }) == 1; // Calendar item type is 1
           
           var folderId = currentFolder.GetType().InvokeMember("EntryID", BindingFlags.GetProperty, null, currentFolder,
             new object[] { }); 
           
-          if (insideDefaultCalendar)
+          if (isCalendarFolder)
             folders.Add(new OutlookCalendarFolder
             {
               Name = string.IsNullOrEmpty(parentFolderPath)? folderName : parentFolderPath + @"\" + folderName,
@@ -334,7 +333,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
           // Descends into every folder at depth 0 and 1, but below that only into calendar
           // folders, which limits how deep the walk goes into large stores.
-          if (insideDefaultCalendar || level <= 1)
+          if (isCalendarFolder || level <= 1)
             GetFolders(folders, string.IsNullOrEmpty(parentFolderPath)? folderName : parentFolderPath + @"\" + folderName, subFolders, level + 1);
           Marshal.ReleaseComObject(subFolders);
         }
@@ -347,8 +346,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
           // The current folder is released and the next one fetched in finally, so a failing
           // folder still lets the loop advance.
           Marshal.ReleaseComObject(currentFolder);
-          currentFolder = folder.GetType().InvokeMember("GetNext",
-            BindingFlags.InvokeMethod, null, folder, null);
+          currentFolder = folderCollection.GetType().InvokeMember("GetNext",
+            BindingFlags.InvokeMethod, null, folderCollection, null);
         }
       }
     }

@@ -69,7 +69,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         {
             // A missing value is stored as false on first read, so the property bag always holds
             // an explicit flag afterwards.
-            get => GetPropertyValueOrDefault<bool?>("UseCategories") ?? (UseCategories = false) == true;
+            get => GetPropertyValueOrDefault<bool?>("UseCategories") ?? (UseCategories = false);
             set
             {
                 Properties["UseCategories"] = value;

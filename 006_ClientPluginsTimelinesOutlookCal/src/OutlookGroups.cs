@@ -36,57 +36,57 @@ namespace ClientPlugins.Timelines.OutlookCalendar
       switch (outlookColor)
       {
         case 0:
-          return ColorHelper.RgbValuesToColor((byte) 166, (byte) 166, (byte) 166);
+          return ColorHelper.RgbValuesToColor(166, 166, 166);
         case 1:
-          return ColorHelper.RgbValuesToColor((byte) 223, (byte) 104, (byte) 129);
+          return ColorHelper.RgbValuesToColor(223, 104, 129);
         case 2:
-          return ColorHelper.RgbValuesToColor((byte) 171, (byte) 100, (byte) 163);
+          return ColorHelper.RgbValuesToColor(171, 100, 163);
         case 3:
-          return ColorHelper.RgbValuesToColor((byte) 130, (byte) 96, (byte) 148);
+          return ColorHelper.RgbValuesToColor(130, 96, 148);
         case 4:
-          return ColorHelper.RgbValuesToColor((byte) 90, (byte) 114, (byte) 158);
+          return ColorHelper.RgbValuesToColor(90, 114, 158);
         case 5:
-          return ColorHelper.RgbValuesToColor((byte) 93, (byte) 143, (byte) 157);
+          return ColorHelper.RgbValuesToColor(93, 143, 157);
         case 6:
-          return ColorHelper.RgbValuesToColor((byte) 98, (byte) 166, (byte) 149);
+          return ColorHelper.RgbValuesToColor(98, 166, 149);
         case 7:
-          return ColorHelper.RgbValuesToColor((byte) 125, (byte) 161, (byte) 132);
+          return ColorHelper.RgbValuesToColor(125, 161, 132);
         case 8:
-          return ColorHelper.RgbValuesToColor((byte) 153, (byte) 170, (byte) 122);
+          return ColorHelper.RgbValuesToColor(153, 170, 122);
         case 9:
-          return ColorHelper.RgbValuesToColor((byte) 183, (byte) 104, (byte) 136);
+          return ColorHelper.RgbValuesToColor(183, 104, 136);
         case 10:
-          return ColorHelper.RgbValuesToColor((byte) 48, (byte) 92, (byte) 128);
+          return ColorHelper.RgbValuesToColor(48, 92, 128);
         case 11:
-          return ColorHelper.RgbValuesToColor((byte) 48, (byte) 131, (byte) 99);
+          return ColorHelper.RgbValuesToColor(48, 131, 99);
         case 12:
-          return ColorHelper.RgbValuesToColor((byte) 85, (byte) 155, (byte) 103);
+          return ColorHelper.RgbValuesToColor(85, 155, 103);
         case 13:
-          return ColorHelper.RgbValuesToColor((byte) 107, (byte) 107, (byte) 107);
+          return ColorHelper.RgbValuesToColor(107, 107, 107);
         case 14:
-          return ColorHelper.RgbValuesToColor((byte) 112, (byte) 112, (byte) 112);
+          return ColorHelper.RgbValuesToColor(112, 112, 112);
         case 15:
-          return ColorHelper.RgbValuesToColor((byte) 118, (byte) 118, (byte) 118);
+          return ColorHelper.RgbValuesToColor(118, 118, 118);
         case 16:
-          return ColorHelper.RgbValuesToColor((byte) 222, (byte) 116, (byte) 115);
+          return ColorHelper.RgbValuesToColor(222, 116, 115);
         case 17:
-          return ColorHelper.RgbValuesToColor((byte) 128, (byte) 152, (byte) 115);
+          return ColorHelper.RgbValuesToColor(128, 152, 115);
         case 18:
-          return ColorHelper.RgbValuesToColor((byte) 35, (byte) 181, (byte) 100);
+          return ColorHelper.RgbValuesToColor(35, 181, 100);
         case 19:
-          return ColorHelper.RgbValuesToColor((byte) 35, (byte) 109, (byte) 175);
+          return ColorHelper.RgbValuesToColor(35, 109, 175);
         case 20:
-          return ColorHelper.RgbValuesToColor((byte) 35, (byte) 82, (byte) 131);
+          return ColorHelper.RgbValuesToColor(35, 82, 131);
         case 21:
-          return ColorHelper.RgbValuesToColor((byte) 189, (byte) 137, (byte) 183);
+          return ColorHelper.RgbValuesToColor(189, 137, 183);
         case 22:
-          return ColorHelper.RgbValuesToColor((byte) 221, (byte) 115, (byte) 134);
+          return ColorHelper.RgbValuesToColor(221, 115, 134);
         case 23:
-          return ColorHelper.RgbValuesToColor((byte) 221, (byte) 145, (byte) 103);
+          return ColorHelper.RgbValuesToColor(221, 145, 103);
         case 24:
-          return ColorHelper.RgbValuesToColor((byte) 236, (byte) 175, (byte) 105);
+          return ColorHelper.RgbValuesToColor(236, 175, 105);
         case 25:
-          return ColorHelper.RgbValuesToColor((byte) 128, (byte) 128, (byte) 128);
+          return ColorHelper.RgbValuesToColor(128, 128, 128);
         default:
           throw new ArgumentOutOfRangeException("outlookColor");
       }

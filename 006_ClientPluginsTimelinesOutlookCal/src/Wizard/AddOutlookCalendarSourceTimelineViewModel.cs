@@ -195,7 +195,7 @@ public class AddOutlookCalendarSourceTimelineViewModel :
     {
         // An empty or non-numeric interval is reset to "60" here, before TestConnection, so the
         // int.Parse there does not throw for text input; a value that parses is kept as typed.
-        if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out var interval))
+        if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
         {
             UpdateInterval = "60";
         }
@@ -255,53 +255,53 @@ public class AddOutlookCalendarSourceTimelineViewModel :
                 return false;
             }
 
-            OutlookCalendarTimeline outlookCalendar;
+            OutlookCalendarTimeline outlookCalendarTimeline;
             // A new timeline is created only for an add; for an edit the existing timeline object
             // is changed in place, so its settings change even when the test import below then
             // throws.
             if (State.EditedTimeline == null)
             {
-                outlookCalendar =
+                outlookCalendarTimeline =
                     (OutlookCalendarTimeline)timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.SourceTypeName);
-                outlookCalendar.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
+                outlookCalendarTimeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
             }
             else
             {
-                outlookCalendar = (OutlookCalendarTimeline)State.EditedTimeline;
+                outlookCalendarTimeline = (OutlookCalendarTimeline)State.EditedTimeline;
             }
             
-            outlookCalendar.DisplayName =
+            outlookCalendarTimeline.DisplayName =
                 !string.IsNullOrEmpty(Title)?
                     Title : 
                     Translation.Current["Text.OutlookCalendar"];
             
             // The interval is in seconds; "60" becomes a one-minute TimeSpan and "3600" one hour.
-            outlookCalendar.UpdateInterval =
+            outlookCalendarTimeline.UpdateInterval =
                 TimeSpan.FromSeconds(string.IsNullOrEmpty(UpdateInterval) ? 60 : int.Parse(UpdateInterval));
 
-            outlookCalendar.OutlookCalendars = selectedCalendars;
-            outlookCalendar.UseCategories = UseCategories;
-            outlookCalendar.SourceAddress = "";
+            outlookCalendarTimeline.OutlookCalendars = selectedCalendars;
+            outlookCalendarTimeline.UseCategories = UseCategories;
+            outlookCalendarTimeline.SourceAddress = "";
 
             // The test import covers only today's date: start and end are both Clock.Now().Date.
             // Its only role here is to throw if the selected folders cannot be read.
             OutlookCalendarImporter.GetEvents(
                 selectedCalendars,
                 UseCategories,
-                () => EntityFactory.Create<Group>(outlookCalendar),
-                () => EntityFactory.Create<Activity>(outlookCalendar),
+                () => EntityFactory.Create<Group>(outlookCalendarTimeline),
+                () => EntityFactory.Create<Activity>(outlookCalendarTimeline),
                 Clock.Now().Date,
-                Clock.Now().AddDays(0).Date,
+                Clock.Now().Date,
                 GlobalAppSettings.GetSnapshot().GetDayStartShift());
 
             // The timeline is handed to the wizard state only after the test import has succeeded.
             if (State.EditedTimeline == null)
             {
-                State.AddTimeline(outlookCalendar);
+                State.AddTimeline(outlookCalendarTimeline);
             }
             else
             {
-                State.UpdateTimeline(outlookCalendar);
+                State.UpdateTimeline(outlookCalendarTimeline);
             }
         }
         catch (Exception ex)
