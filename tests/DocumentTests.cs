@@ -6,8 +6,9 @@ using Plugins.CustomTitle;
 using Xunit;
 
 /// <summary>
-/// The document retrievers of folders 001-003. Each test works in its own folder, which is the
-/// working folder (where Recent\AutomaticDestinations resolves here) and the application-data folder.
+/// The document retrievers of the Revu, custom title and Affinity plug-ins. Each test works in its
+/// own folder, which is the working folder (where Recent\AutomaticDestinations resolves here) and
+/// the application-data folder.
 /// </summary>
 public class DocumentTests : IDisposable
 {

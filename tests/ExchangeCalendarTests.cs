@@ -3,7 +3,7 @@ using ClientPlugins.Timelines.ExchangeCalendar;
 using Xunit;
 
 /// <summary>
-/// The Microsoft 365 and older Exchange calendar timelines of folder 005, through the example
+/// The Microsoft 365 and older Exchange calendar timelines, through the example
 /// against the stand-in server serving Data/exchange-calendar.json (Graph event times in the
 /// mailbox time zone, Tokyo, UTC+9; the expected lines assume a machine in UTC).
 /// </summary>

@@ -3,7 +3,7 @@ using ClientPlugins.Timelines.GoogleCalendar;
 using Xunit;
 
 /// <summary>
-/// The Google Calendar timelines of folder 004, through the example against the stand-in server
+/// The Google Calendar timelines, through the example against the stand-in server
 /// serving Data/google-calendar.json (times in UTC; the expected lines assume a machine in UTC).
 /// </summary>
 public class GoogleCalendarTests : IDisposable
